@@ -1,5 +1,11 @@
 namespace MeltaLio.Core;
 
+public enum ReleaseNoteBlockKind
+{
+    Paragraph,
+    Bullet,
+}
+
 /// <summary>
 /// The single source of truth for what changed in a release - the update dialog and the standalone
 /// "Yenilikler" window both render exactly this, so there can never be two differing change lists.
