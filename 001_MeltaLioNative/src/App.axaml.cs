@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
@@ -24,6 +25,18 @@ public partial class App : Application
     /// Opaque near-black (alpha 0xFF), used as the text colour on accent fills.
     /// </summary>
     private const uint InkOnAccent = 0xFF0A0A0A;
+
+    /// <summary>
+    /// The theme is built in code, so there is no XAML service provider to hand to FluentTheme.
+    /// </summary>
+    public override void Initialize() => InitializeAppResources(null!, this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.MainWindow = new MainWindow();
+        base.OnFrameworkInitializationCompleted();
+    }
 
     /// <summary>
     /// Sets the variant, adds Fluent, then the custom rules, then the theme resources. Rule order
