@@ -26,7 +26,7 @@ public static class XtreamApi
             return false;
 
         cleanServer = $"{uri.Scheme}://{uri.Authority}";
-        var account = $"username={Uri.EscapeDataString(username)}&password={Uri.EscapeDataString(password)}";
+        var account = AccountQuery(username, password);
         playback = $"{cleanServer}/get.php?{account}&type=m3u_plus&output=ts";
         epg = $"{cleanServer}/xmltv.php?{account}";
         display = uri.Host;
@@ -51,7 +51,7 @@ public static class XtreamApi
         HttpClient client, XtreamCredentials? credentials, IProgress<string>? progress = null)
     {
         var (server, username, password) = credentials ?? throw new ArgumentNullException(nameof(credentials));
-        var api = $"{server}/player_api.php?username={Uri.EscapeDataString(username)}&password={Uri.EscapeDataString(password)}&action=";
+        var api = $"{server}/player_api.php?{AccountQuery(username, password)}&action=";
         var account = $"{Uri.EscapeDataString(username)}/{Uri.EscapeDataString(password)}";
         var channels = new List<Channel>();
 
@@ -95,6 +95,10 @@ public static class XtreamApi
         }
         return channels;
     }
+
+    /// <summary>The account part that every provider address carries in its query.</summary>
+    private static string AccountQuery(string username, string password)
+        => $"username={Uri.EscapeDataString(username)}&password={Uri.EscapeDataString(password)}";
 
     private static async Task<Dictionary<string, string>> ReadCategoriesAsync(HttpClient client, string url)
     {
