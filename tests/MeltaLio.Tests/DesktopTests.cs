@@ -28,6 +28,36 @@ public class DesktopTests
         Assert.Equal(32, resources.Keys.Count);
         Assert.All(resources.Keys, key => Assert.NotNull(resources[key]));
         Assert.Contains(window.GetLogicalDescendants().OfType<TextBlock>(), text => text.Text == "Test · 2 kanal");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void The_window_texts_follow_the_language_preference()
+    {
+        try
+        {
+            Preferences.Current.Language = "en";
+            var window = OpenWindow();
+            Assert.Equal("Send a list from your phone", window.GetLogicalDescendants().OfType<Button>().Single().Content);
+            window.Close();
+        }
+        finally
+        {
+            Preferences.Current.Language = "tr";
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_pointer_hides_after_resting_over_the_window_and_returns_on_the_next_move()
+    {
+        var window = OpenWindow();
+        window.MouseMove(new Point(100, 100));
+        Assert.False(CursorVisibility.IsHidden);
+
+        await Until(() => CursorVisibility.IsHidden);
+        window.MouseMove(new Point(120, 100));
+        Assert.False(CursorVisibility.IsHidden);
+        window.Close();
     }
 
     [AvaloniaFact]
@@ -56,6 +86,7 @@ public class DesktopTests
         Assert.Equal("Yeni Kanal", Assert.IsType<Channel>(Channels(window).Items[0]).Name);
         var saved = PlaylistStore.Load();
         Assert.Equal([("Test", false), ("Yeni", true)], saved.Select(entry => (entry.Name, entry.IsActive)));
+        window.Close();
     }
 
     private static MainWindow OpenWindow()
