@@ -14,8 +14,8 @@ public static class LocalizationUi
 
     private sealed class TextSnapshot
     {
-        public string Text = "";
-        public string Tip = "";
+        public string Source = "", Text = "";
+        public string TipSource = "", Tip = "";
     }
 
     public static void Apply(ILogical root)
@@ -35,25 +35,25 @@ public static class LocalizationUi
         switch (control)
         {
             case TextBox { Watermark: { Length: > 0 } value }:
-                // The snapshot holds the text last written here; text that differs was set
-                // elsewhere and becomes the new source.
-                if (value != snapshot.Text) snapshot.Text = value;
-                ((TextBox)control).Watermark = snapshot.Text = Localization.T(snapshot.Text);
+                // The snapshot holds the source text and the text last written here; text that
+                // differs was set elsewhere and becomes the new source.
+                if (value != snapshot.Text) snapshot.Source = value;
+                ((TextBox)control).Watermark = snapshot.Text = Localization.T(snapshot.Source);
                 break;
             case TextBlock { Text: { Length: > 0 } value }:
-                if (value != snapshot.Text) snapshot.Text = value;
-                ((TextBlock)control).Text = snapshot.Text = Localization.T(snapshot.Text);
+                if (value != snapshot.Text) snapshot.Source = value;
+                ((TextBlock)control).Text = snapshot.Text = Localization.T(snapshot.Source);
                 break;
             case ContentControl { Content: string { Length: > 0 } value }:
-                if (value != snapshot.Text) snapshot.Text = value;
-                ((ContentControl)control).Content = snapshot.Text = Localization.T(snapshot.Text);
+                if (value != snapshot.Text) snapshot.Source = value;
+                ((ContentControl)control).Content = snapshot.Text = Localization.T(snapshot.Source);
                 break;
         }
         // Only non-empty string tips are translated; other tip content is left alone.
         if (ToolTip.GetTip(control) is string { Length: > 0 } tip)
         {
-            if (tip != snapshot.Tip) snapshot.Tip = tip;
-            ToolTip.SetTip(control, snapshot.Tip = Localization.T(snapshot.Tip));
+            if (tip != snapshot.Tip) snapshot.TipSource = tip;
+            ToolTip.SetTip(control, snapshot.Tip = Localization.T(snapshot.TipSource));
         }
     }
 }

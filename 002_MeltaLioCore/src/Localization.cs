@@ -2,8 +2,7 @@ namespace MeltaLio.Core;
 
 /// <summary>
 /// Arayüz metinlerinin dili. Koddaki metinler Türkçedir; dil "en" iken T İngilizcesini verir.
-/// T bilinen bir metni iki dilden de geçerli dile çevirir, çünkü LocalizationUi dil değişince son
-/// yazdığı metni yeniden T'ye verir. Bilinmeyen metin olduğu gibi döner.
+/// Bilinmeyen metin olduğu gibi döner.
 /// </summary>
 public static class Localization
 {
@@ -59,12 +58,9 @@ public static class Localization
         ["Şifre"] = "Password",
     };
 
-    private static readonly Dictionary<string, string> Turkish =
-        English.ToDictionary(pair => pair.Value, pair => pair.Key, StringComparer.Ordinal);
-
     /// <summary>The language preference: "en", else "tr".</summary>
     public static string Language => Preferences.Current.Language == "en" ? "en" : "tr";
 
     public static string T(string text)
-        => (Language == "en" ? English : Turkish).GetValueOrDefault(text, text);
+        => Language == "en" ? English.GetValueOrDefault(text, text) : text;
 }

@@ -54,14 +54,14 @@ public class CoreRulesTests
 public class PreferenceTests
 {
     [Fact]
-    public void T_maps_known_texts_both_ways_and_leaves_unknown_ones()
+    public void T_maps_known_texts_to_english_and_leaves_unknown_ones()
     {
         try
         {
             Preferences.Current.Language = "en";
             Assert.Equal(("Unnamed channel", "Unnamed channel", "?"), (Localization.T("İsimsiz kanal"), Localization.T("Unnamed channel"), Localization.T("?")));
             Preferences.Current.Language = "tr";
-            Assert.Equal(("İsimsiz kanal", "İsimsiz kanal"), (Localization.T("Unnamed channel"), Localization.T("İsimsiz kanal")));
+            Assert.Equal("İsimsiz kanal", Localization.T("İsimsiz kanal"));
         }
         finally
         {

@@ -38,7 +38,16 @@ public class DesktopTests
         {
             Preferences.Current.Language = "en";
             var window = OpenWindow();
-            Assert.Equal("Send a list from your phone", window.GetLogicalDescendants().OfType<Button>().Single().Content);
+            var send = window.GetLogicalDescendants().OfType<Button>().Single();
+            Assert.Equal("Send a list from your phone", send.Content);
+            ToolTip.SetTip(send, "Telefondan liste gönder");
+            LocalizationUi.Apply(window);
+            Assert.Equal("Send a list from your phone", ToolTip.GetTip(send));
+
+            // A second Apply after a language change translates the source texts again.
+            Preferences.Current.Language = "tr";
+            LocalizationUi.Apply(window);
+            Assert.Equal(("Telefondan liste gönder", "Telefondan liste gönder"), (send.Content, ToolTip.GetTip(send)));
             window.Close();
         }
         finally
