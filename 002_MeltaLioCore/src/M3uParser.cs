@@ -215,8 +215,9 @@ public static partial class M3uParser
             var buffer = new byte[1024 * 1024];
             var count = stream.ReadAtLeast(buffer, buffer.Length, false);
             var span = buffer.AsSpan(0, count);
-            // Son UTF-8 karakteri okuma parçasının sınırında kesilebilir.
-            if (count == buffer.Length) span = span[..^4];
+            // Son UTF-8 karakteri okuma parçasının sınırında kesilebilir; parça o karakterin ilk
+            // baytından (devam baytı olmayan son bayttan) kesilir.
+            if (count == buffer.Length) span = span[..span.LastIndexOfAnyExceptInRange((byte)0x80, (byte)0xBF)];
             // Throws DecoderFallbackException on invalid UTF-8, which selects code page 1254
             // below.
             new UTF8Encoding(false, true).GetCharCount(span);

@@ -58,6 +58,11 @@ public class M3uParserTests
 
         Assert.Equal(("Şeker Ağacı", "Çocuk"), (channel.Name, channel.Group));
         Assert.True(M3uParser.IsM3uFile(path));
+
+        // A UTF-8 file over the 1 MiB sample, with a "ş" that cutting the sample's last four bytes would split.
+        var head = Encoding.UTF8.GetBytes("#EXTM3U\n#EXTINF:-1,Şeker Ağacı\nhttp://host/1.ts\n#");
+        File.WriteAllBytes(path, [.. head, .. Enumerable.Repeat((byte)'a', 1024 * 1024 - 5 - head.Length), .. "ş\n#abc\n"u8]);
+        Assert.Equal("Şeker Ağacı", Assert.Single(M3uParser.Parse(path)).Name);
     }
 
     [Theory]
