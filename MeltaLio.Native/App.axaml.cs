@@ -472,41 +472,41 @@ public partial class App : Application
         // spelled exactly as in the Dynamic(...) calls above; nothing checks the match at compile
         // time. The styles are added before these keys exist, which works because dynamic
         // references resolve when looked up.
-        resources.AddDeferred("WindowBg", XamlClosure_1.Build_1);
-        resources.AddDeferred("PanelBg", XamlClosure_1.Build_2);
-        resources.AddDeferred("CardBg", XamlClosure_1.Build_3);
-        resources.AddDeferred("SurfaceBg", XamlClosure_1.Build_4);
-        resources.AddDeferred("Surface2Bg", XamlClosure_1.Build_5);
-        resources.AddDeferred("Surface3Bg", XamlClosure_1.Build_6);
-        resources.AddDeferred("HoverBg", XamlClosure_1.Build_7);
-        resources.AddDeferred("BorderBg", XamlClosure_1.Build_8);
-        resources.AddDeferred("Border2Bg", XamlClosure_1.Build_9);
-        resources.AddDeferred("DividerBg", XamlClosure_1.Build_10);
-        resources.AddDeferred("TextBg", XamlClosure_1.Build_11);
-        resources.AddDeferred("TextMutedBg", XamlClosure_1.Build_12);
-        resources.AddDeferred("TextFaintBg", XamlClosure_1.Build_13);
-        resources.AddDeferred("TextFaint2Bg", XamlClosure_1.Build_14);
-        resources.AddDeferred("TrackBg", XamlClosure_1.Build_15);
-        resources.AddDeferred("TrackHoverBg", XamlClosure_1.Build_16);
-        resources.AddDeferred("AccentBrush", XamlClosure_1.Build_17);
-        resources.AddDeferred("AccentSoftBrush", XamlClosure_1.Build_18);
-        resources.AddDeferred("AccentTintBrush", XamlClosure_1.Build_19);
-        resources.AddDeferred("AccentTintStrongBrush", XamlClosure_1.Build_20);
+        resources.AddDeferred("WindowBg", ThemeResources.WindowBg);
+        resources.AddDeferred("PanelBg", ThemeResources.PanelBg);
+        resources.AddDeferred("CardBg", ThemeResources.CardBg);
+        resources.AddDeferred("SurfaceBg", ThemeResources.SurfaceBg);
+        resources.AddDeferred("Surface2Bg", ThemeResources.Surface2Bg);
+        resources.AddDeferred("Surface3Bg", ThemeResources.Surface3Bg);
+        resources.AddDeferred("HoverBg", ThemeResources.HoverBg);
+        resources.AddDeferred("BorderBg", ThemeResources.BorderBg);
+        resources.AddDeferred("Border2Bg", ThemeResources.Border2Bg);
+        resources.AddDeferred("DividerBg", ThemeResources.DividerBg);
+        resources.AddDeferred("TextBg", ThemeResources.TextBg);
+        resources.AddDeferred("TextMutedBg", ThemeResources.TextMutedBg);
+        resources.AddDeferred("TextFaintBg", ThemeResources.TextFaintBg);
+        resources.AddDeferred("TextFaint2Bg", ThemeResources.TextFaint2Bg);
+        resources.AddDeferred("TrackBg", ThemeResources.TrackBg);
+        resources.AddDeferred("TrackHoverBg", ThemeResources.TrackHoverBg);
+        resources.AddDeferred("AccentBrush", ThemeResources.AccentBrush);
+        resources.AddDeferred("AccentSoftBrush", ThemeResources.AccentSoftBrush);
+        resources.AddDeferred("AccentTintBrush", ThemeResources.AccentTintBrush);
+        resources.AddDeferred("AccentTintStrongBrush", ThemeResources.AccentTintStrongBrush);
         // These keys use the names the Fluent slider template looks up by dynamic resource.
         // Application resources are searched before the theme's own, so these values replace
         // Fluent's track height, fills and thumb colours.
         resources.Add("SliderTrackThemeHeight", 4.0);
-        resources.AddDeferred("SliderTrackFill", XamlClosure_1.Build_21);
-        resources.AddDeferred("SliderTrackFillPointerOver", XamlClosure_1.Build_22);
-        resources.AddDeferred("SliderTrackFillPressed", XamlClosure_1.Build_23);
-        resources.AddDeferred("SliderTrackValueFill", XamlClosure_1.Build_24);
-        resources.AddDeferred("SliderTrackValueFillPointerOver", XamlClosure_1.Build_25);
-        resources.AddDeferred("SliderTrackValueFillPressed", XamlClosure_1.Build_26);
-        resources.AddDeferred("SliderThumbBackground", XamlClosure_1.Build_27);
-        resources.AddDeferred("SliderThumbBackgroundPointerOver", XamlClosure_1.Build_28);
-        resources.AddDeferred("SliderThumbBackgroundPressed", XamlClosure_1.Build_29);
-        resources.AddDeferred("StripeBrush", XamlClosure_1.Build_30);
-        resources.AddDeferred("AppLogo", XamlClosure_1.Build_31);
+        resources.AddDeferred("SliderTrackFill", ThemeResources.SliderTrackFill);
+        resources.AddDeferred("SliderTrackFillPointerOver", ThemeResources.SliderTrackFillPointerOver);
+        resources.AddDeferred("SliderTrackFillPressed", ThemeResources.SliderTrackFillPressed);
+        resources.AddDeferred("SliderTrackValueFill", ThemeResources.SliderTrackValueFill);
+        resources.AddDeferred("SliderTrackValueFillPointerOver", ThemeResources.SliderTrackValueFillPointerOver);
+        resources.AddDeferred("SliderTrackValueFillPressed", ThemeResources.SliderTrackValueFillPressed);
+        resources.AddDeferred("SliderThumbBackground", ThemeResources.SliderThumbBackground);
+        resources.AddDeferred("SliderThumbBackgroundPointerOver", ThemeResources.SliderThumbBackgroundPointerOver);
+        resources.AddDeferred("SliderThumbBackgroundPressed", ThemeResources.SliderThumbBackgroundPressed);
+        resources.AddDeferred("StripeBrush", ThemeResources.StripeBrush);
+        resources.AddDeferred("AppLogo", ThemeResources.AppLogo);
     }
 
     /// <summary>
