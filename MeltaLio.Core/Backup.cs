@@ -263,7 +263,7 @@ public static class Backup
                 item["Id"] = id;
                 changed = true;
             }
-            if (item["Path"] is JsonValue path && path.TryGetValue<string>(out var value2) && PlaylistStore.IsNetworkPath(value2))
+            if (item["Path"] is JsonValue path && path.TryGetValue<string>(out var pathText) && PlaylistStore.IsNetworkPath(pathText))
             {
                 item["Path"] = "";
                 changed = true;
@@ -318,7 +318,7 @@ public static class Backup
         try
         {
             // The five newest copies by last write time are kept. A failed delete is only logged.
-            foreach (var file in new DirectoryInfo(directory).GetFiles("otomatik-*.bgyedek")
+            foreach (var file in new DirectoryInfo(directory).GetFiles("otomatik-*" + Extension)
                 .OrderByDescending(file => file.LastWriteTimeUtc).Skip(AutomaticBackupsToKeep))
                 file.Delete();
         }
