@@ -64,8 +64,7 @@ public static class PlaylistSource
         var tempPath = remoteCachePath + ".download";
         try
         {
-            var input = await response.Content.ReadAsStreamAsync();
-            await using (input)
+            await using (var input = await response.Content.ReadAsStreamAsync())
             {
                 await using var output = new FileStream(
                     tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true);
@@ -174,7 +173,7 @@ public static class PlaylistSource
 
     internal static string CachePath(string cacheDirectory, PlaylistEntry entry, string extension)
     {
-        // Entry ids come from playlists.json. Require the app's GUID shape before using it
+        // Entry ids come from settings.json. Require the app's GUID shape before using it
         // as cache-path material; traversal strings and reserved device names never pass through
         // Path.Combine as file names.
         if (!PlaylistStore.IsValidId(entry.Id))

@@ -20,7 +20,7 @@ public static class ReleaseNotes
         // missing or blank resource yields null rather than an empty document.
         var markdown = ReadResource($"v{version}.{language}.md")
                        ?? ReadResource($"v{version}.tr.md");
-        return string.IsNullOrWhiteSpace(markdown) ? null : Parse(version, markdown!, language);
+        return string.IsNullOrWhiteSpace(markdown) ? null : Parse(version, markdown, language);
     }
 
     private static string? ReadResource(string name)
