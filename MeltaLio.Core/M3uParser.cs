@@ -181,31 +181,31 @@ public static partial class M3uParser
     private static string? Empty(string? value) =>
         string.IsNullOrWhiteSpace(value) ? null : value;
 
-        [GeneratedRegex(@"/(?<id>\d+)(?:\.[A-Za-z0-9]{1,5})?$")]
-        private static partial Regex StreamIdPattern();
+    [GeneratedRegex(@"/(?<id>\d+)(?:\.[A-Za-z0-9]{1,5})?$")]
+    private static partial Regex StreamIdPattern();
 
-        private static string? StreamIdFromUrl(string url)
-        {
-            // Query and fragment are cut first: .../1234.ts?token=x gives 1234.
-            var stop = url.IndexOfAny(['?', '#']);
-            var path = stop >= 0 ? url[..stop] : url;
-            var match = StreamIdPattern().Match(path);
-            return match.Success ? match.Groups["id"].Value : null;
-        }
+    private static string? StreamIdFromUrl(string url)
+    {
+        // Query and fragment are cut first: .../1234.ts?token=x gives 1234.
+        var stop = url.IndexOfAny(['?', '#']);
+        var path = stop >= 0 ? url[..stop] : url;
+        var match = StreamIdPattern().Match(path);
+        return match.Success ? match.Groups["id"].Value : null;
+    }
 
-        private static string NameFromUrl(string url)
+    private static string NameFromUrl(string url)
+    {
+        if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
         {
-            if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
-            {
-                // Uses the last path segment, unescaped and without extension; falls back to the
-                // host when that is empty.
-                var name = Path.GetFileNameWithoutExtension(Uri.UnescapeDataString(uri.AbsolutePath.TrimEnd('/')));
-                if (name.Length > 0)
+            // Uses the last path segment, unescaped and without extension; falls back to the
+            // host when that is empty.
+            var name = Path.GetFileNameWithoutExtension(Uri.UnescapeDataString(uri.AbsolutePath.TrimEnd('/')));
+            if (name.Length > 0)
                 return name;
             if (uri.Host.Length > 0) return uri.Host;
-            }
-            return Localization.T("İsimsiz kanal");
         }
+        return Localization.T("İsimsiz kanal");
+    }
 
     private static Encoding DetectEncoding(string path)
     {
